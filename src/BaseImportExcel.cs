@@ -189,7 +189,7 @@ namespace BribeVik.Framework.Excel
             // The row just above the first data row (the title row) fixes the column span.
             // LastCellNum is one past the last cell, so the loop below uses an exclusive bound.
             var minDataColumn = dataSheet.GetRow(dataRowIndex - 1).FirstCellNum;
-            var maxDataColumn = dataSheet.GetRow(dataRowIndex - 1).LastCellNum;
+            int maxDataColumn = dataSheet.GetRow(dataRowIndex - 1).LastCellNum;
             var maxColumnIndex = ConfigReader.GetMaxColumnIndex(sheetInex);
             // Clamp the read span to the last configured column. For example, if the title row's
             // LastCellNum is 10 and the configured max column is 5, only columns 0 to 5 are read
