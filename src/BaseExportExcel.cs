@@ -1020,8 +1020,8 @@ namespace BribeVik.Framework.Excel
 
             // 下拉数据放到骨架工作簿的隐藏 sheet 中
             var workbook = TemplateManipulationWorkbook;
-            // The hidden sheet is named propertyString plus sheetIndex, so each pair can be added
-            // once per workbook.
+            // The hidden sheet and the range are named after propertyString plus sheetIndex, so
+            // each pair can be added once per workbook.
             var templateSheet = workbook.CreateSheet($"{propertyString}{sheetIndex}");
             // Excel 工作簿状态隐藏，作为数据源不可见
             workbook.SetSheetHidden(workbook.GetSheetIndex(templateSheet.SheetName), SheetState.Hidden);
@@ -1039,7 +1039,7 @@ namespace BribeVik.Framework.Excel
             // 设置模板中隐藏sheet页数据集的下拉框在模板中的应用区域及限制
 
             // 在指定的工作簿中创建一个新的名称
-            var nameRangeName = $"{propertyString}Range";
+            var nameRangeName = $"{propertyString}{sheetIndex}Range";
             IName pickListName = workbook.CreateName();
             // For example, "Status", sheet 0 and 3 values give "Status0!$A$1:$A$3".
             pickListName.RefersToFormula = $"{propertyString}{sheetIndex}!$A$1:$A${validationDataList.Length.ToString()}";
@@ -1169,7 +1169,8 @@ namespace BribeVik.Framework.Excel
 
             //配置首数据行为 Excel 绝对行号（与 WriteSheetData 一致）
             var firstDataRowIndex = this.ConfigReader.GetIntConfig(sheetIndex, ImportConst.FirstDataRowIndex);
-            var columnNameRow = GetRowSafe(dataSheet, firstDataRowIndex - 1);
+            // The header row is read from the template part, where template rows stay.
+            var columnNameRow = GetRowSafe(TemplateManipulationWorkbook.GetSheetAt(sheetIndex), firstDataRowIndex - 1);
             // Without a readable header row on this sheet, the row gets no borders.
             if (columnNameRow == null || columnNameRow.LastCellNum <= 0) return;
 
@@ -1234,23 +1235,17 @@ namespace BribeVik.Framework.Excel
             // A null value leaves whatever the cell already holds.
             if (value == null) return;
 
-            if (value is string text)
+            // Any value follows the rule of its text, numbers included. It becomes a number only
+            // when the text parses as decimal, has plain digit form, and is not a 12-plus digit
+            // identifier. For example, "1,234.50" becomes 1234.5, "123456789012" stays text, and
+            // "-123456789012" becomes a number because the sign breaks the all-digits test.
+            var text = value as string ?? Convert.ToString(value);
+            if (decimal.TryParse(text, out decimal number) && IsPlainDecimalNumber(text) && !IsIdentifierLikeNumber(text))
             {
-                // A string becomes a number only when it parses as decimal, has plain digit form,
-                // and is not a 12-plus digit identifier. For example, "1,234.50" becomes 1234.5,
-                // "123456789012" stays text, and "-123456789012" becomes a number because the sign
-                // breaks the all-digits test.
-                if (decimal.TryParse(text, out decimal number) && IsPlainDecimalNumber(text) && !IsIdentifierLikeNumber(text))
-                {
-                    cell.SetCellValue((double)number);
-                    return;
-                }
-                cell.SetCellValue(text);
+                cell.SetCellValue((double)number);
                 return;
             }
-
-            // Non-string values, numbers included, are written as text.
-            cell.SetCellValue(Convert.ToString(value));
+            cell.SetCellValue(text);
         }
 
         /// <summary>12 位及以上的纯数字视为编号。</summary>

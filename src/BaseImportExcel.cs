@@ -436,12 +436,12 @@ namespace BribeVik.Framework.Excel
                 {
                     // AllowThousands alone permits only digits and group separators. "1,200" gives
                     // 1200, while "-3" or "2.5" record a format error. Blank gives 0 with no
-                    // error.
-                    queryValue = string.IsNullOrWhiteSpace(queryValueStr) ? default(int) : int.Parse(queryValueStr, System.Globalization.NumberStyles.AllowThousands);
+                    // error. The text is parsed as a long and then given the property's own type.
+                    queryValue = Convert.ChangeType(string.IsNullOrWhiteSpace(queryValueStr) ? 0L : long.Parse(queryValueStr, System.Globalization.NumberStyles.AllowThousands), propertyInfo.PropertyType);
                 }
                 catch (FormatException)
                 {
-                    queryValue = 0;
+                    queryValue = Convert.ChangeType(0, propertyInfo.PropertyType);
                     var errorInfo = "【" + fieldConfig.ChnName + "】格式错误，正确格式样式:1";
                     AddFieldErrorInfo(fieldConfig, row, errorInfo);
                 }
@@ -456,10 +456,10 @@ namespace BribeVik.Framework.Excel
             {
                 try
                 {
-                    // The limit applies to the raw text before parsing, so signs, points and group
-                    // separators count. For example, "-1234567890.12" (14 chars) parses, while
-                    // "123456789012.345" (16 chars) is rejected as out of range.
-                    if (queryValueStr.Length > 14)
+                    // The limit counts the digits before the decimal point in the raw text. For
+                    // example, "99999999999999.00" and "3.3333333333333335" parse, while
+                    // "123456789012345" (15 digits) is rejected as out of range.
+                    if (queryValueStr.Split('.')[0].Count(char.IsDigit) > 14)
                     {
                         queryValue = 0.00m;
                         var errorInfo = "【" + fieldConfig.ChnName + "】超出最大范围，最大范围为:99999999999999.00";
@@ -689,8 +689,8 @@ namespace BribeVik.Framework.Excel
                 return false;
             }
             // The title row is the row just above the first data row. For example,
-            // FirstDataRowIndex 3 gives title row 2. Values below 2 are rejected.
-            if (!int.TryParse(firstDataRowIndexConfig.Value, out var firstDataRowIndex) || firstDataRowIndex < 2)
+            // FirstDataRowIndex 3 gives title row 2. Values below 1 are rejected.
+            if (!int.TryParse(firstDataRowIndexConfig.Value, out var firstDataRowIndex) || firstDataRowIndex < 1)
             {
                 return false;
             }

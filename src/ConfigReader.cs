@@ -120,7 +120,7 @@ public class ConfigReader
         foreach (var configIndex in configIndexs)
         {
             var thisConfigs = configs.FindAll(f => f.ConfigIndex == configIndex);
-            var sheetName = workbook.GetNameAt(configIndex).SheetName;
+            var sheetName = workbook.GetSheetName(configIndex);
             //配置类不为空
             if (!thisConfigs.Exists(e => e.EngName == ImportConst.DtoClassName))
                 throw new EBizException(string.Format("配置工作表【{0}】不存在【对应的类】配置", sheetName));
@@ -192,11 +192,6 @@ public class ConfigReader
 
     public SheetConfigDto GetFieldConfig(int index, int column)
     {
-        // Column 0 returns null without lookup or caching.
-        if (column == 0)
-        {
-            return null;
-        }
         // Keyed by the tuple so repeated lookups skip building the string key; cleared on each
         // Read.
         var cacheKey = (index, column);
@@ -208,7 +203,8 @@ public class ConfigReader
         SheetConfigDto? configSheet = null;
         if (!_dictionary4Property.TryGetValue($"{index}_{column}", out configSheet))
         {
-            throw new EBizException($"列【{column}】不存在配置信息");
+            // An unconfigured column gives null, so callers skip it.
+            return null;
         }
 
         _columnConfigCache.Add(cacheKey, configSheet);

@@ -255,7 +255,7 @@ public static class TemplateStreamingFactory
                     // a range reaching the last sheet column is not walked one column at a time.
                     for (int cMax = (int)System.Math.Min((uint)col.max, (uint)(maxColumnIndex + 1)), c = cMin - 1; c < cMax; c++)
                     {
-                        if (col.widthSpecified && (double)col.width > 0)
+                        if ((double)col.width > 0)
                         {
                             // The stored width is in characters, and SetColumnWidth takes 1/256 of
                             // a character. A width of 8 gives 2048, which is skipped.
