@@ -16,6 +16,23 @@ public class Row : BaseSheetRowDataDto
 }
 
 /// <summary>
+/// 各类型字段：导入转换与导出按类型写入。
+/// </summary>
+public class TypedRow : BaseSheetRowDataDto
+{
+    public Guid Id { get; set; }
+    public DateTime Day { get; set; }
+    public DateTime? Maybe { get; set; }
+    public int Count { get; set; }
+    public long Big { get; set; }
+    public string Text { get; set; }
+    public decimal Amount { get; set; }
+    public bool Flag { get; set; }
+    public double Ratio { get; set; }
+    public int? Optional { get; set; }
+}
+
+/// <summary>
 /// 测试模板：数据表 0（标题行 0、列名行 1、数据自第 2 行起，错误列在字段之后），配置表 1。
 /// </summary>
 internal static class Tpl
@@ -76,6 +93,7 @@ public class Exporter : BaseExportExcel
     public List<BaseSheetRowDataDto> Rows = new();
     public bool Save;
     public Action<Exporter> Configure;
+    public Action<Exporter> Exported;
     public override string GetTempletPath() => Template;
     public override string GetFileName() => "导出" + Path.GetExtension(Template);
     public override bool IsExport => Save;
@@ -86,15 +104,38 @@ public class Exporter : BaseExportExcel
         Configure?.Invoke(this);
         return Task.CompletedTask;
     }
+    public override Task AfterExportAsync()
+    {
+        Exported?.Invoke(this);
+        return Task.CompletedTask;
+    }
+    public new string DefaultFinishRemark => base.DefaultFinishRemark;
+    public new void ReportPageWritten(int pageRowCount) => base.ReportPageWritten(pageRowCount);
+    public new void AddValidationData(int sheetIndex, string propertyString, string[] validationDataList, bool allowMultiple = false) =>
+        base.AddValidationData(sheetIndex, propertyString, validationDataList, allowMultiple);
+    public new void SetHeaderColumnName(int sheetIndex, string propertyString, string columnName, bool isValid, bool isHidden) =>
+        base.SetHeaderColumnName(sheetIndex, propertyString, columnName, isValid, isHidden);
+    public new void HiddenHeaderColumn(int sheetIndex, string propertyString, bool isHidden) =>
+        base.HiddenHeaderColumn(sheetIndex, propertyString, isHidden);
+    public new void WriteSheetValue(int sheetIndex, string propertyString, int rowIndex, object value) =>
+        base.WriteSheetValue(sheetIndex, propertyString, rowIndex, value);
+    public new void WriteSheetValue(int sheetIndex, int rowIndex, int cellIndex, object value) =>
+        base.WriteSheetValue(sheetIndex, rowIndex, cellIndex, value);
 }
 
 public class Importer : BaseImportExcel
 {
     public string Template;
     public bool Passed;
+    public Action<Importer> Check;
     public override List<int> GetSheetConfigIndex() => new() { 1 };
     public override Task SaveDataAsync() => Task.CompletedTask;
     protected override string TemplatePath => Template;
+    public override Task AfterReadAllDataAsync()
+    {
+        Check?.Invoke(this);
+        return Task.CompletedTask;
+    }
     public override Task AfterCheckDataPassedAsync()
     {
         Passed = true;
