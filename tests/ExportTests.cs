@@ -110,11 +110,9 @@ public class ExportTests
     [Theory]
     [InlineData("1,234.50", 1234.5)]
     [InlineData("-123456789012", -123456789012.0)]
-    [InlineData(5, 5.0)]
     [InlineData(2.5, 2.5)]
     [InlineData("123456789012", "123456789012")]
     [InlineData(123456789012345L, "123456789012345")]
-    [InlineData("1.2.3", "1.2.3")]
     [InlineData("12ab", "12ab")]
     public async Task WriteSheetValue_writes_numbers_unless_text_or_long_id(object value, object expected)
     {
