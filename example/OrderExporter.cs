@@ -19,9 +19,13 @@ public class OrderExporter : BaseExportExcel
     public override bool IsExport => true;
     public override List<int> GetSheetConfigIndex() => new() { 1 };
 
+    /// <summary>
+    /// 查询数据，并像宿主的查询一样给出总条数（进度在写入数据行时按它计算）。
+    /// </summary>
     public override async Task<List<BaseSheetRowDataDto>> GetExportDataAsync()
     {
         var rows = JsonConvert.DeserializeObject<List<OrderRow>>(await File.ReadAllTextAsync(ExportInfo));
+        TotalCount = rows.Count;
         return rows.Cast<BaseSheetRowDataDto>().ToList();
     }
 

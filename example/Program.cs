@@ -26,8 +26,7 @@ switch (args)
 
 static async Task ExportAsync(string rowsPath, string outPath)
 {
-    var totalCount = JsonConvert.DeserializeObject<List<OrderRow>>(File.ReadAllText(rowsPath)).Count;
-    var exporter = new OrderExporter { ExportTaskID = Guid.NewGuid(), TotalCount = totalCount };
+    var exporter = new OrderExporter { ExportTaskID = Guid.NewGuid() };
     var result = await exporter.ExportAsync(rowsPath);
     Console.WriteLine($"导出文件: {result.FileName}，{result.Data.Length} 字节");
     Console.WriteLine($"已保存: {JsonConvert.SerializeObject(exporter.FileInfo)}");
