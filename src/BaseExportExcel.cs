@@ -786,9 +786,9 @@ namespace BribeVik.Framework.Excel
             if (dataCell.CellType == CellType.Formula && !string.IsNullOrEmpty(dataCell.CellFormula))
             {
                 string cellFormula = dataCell.CellFormula;
-                // Each digit that directly follows a letter becomes this row's 1-based number. For
-                // example, "SUM(A1:B1)" on row index 4 becomes "SUM(A5:B5)". The template formula
-                // is kept and the data value is not written.
+                // Each run of digits that directly follows a letter becomes this row's 1-based
+                // number. For example, "SUM(A1:B1)" on row index 4 becomes "SUM(A5:B5)". The
+                // template formula is kept and the data value is not written.
                 dataCell.CellFormula = GetCellFormula(cellFormula, dataCell.RowIndex);
             }
             else
@@ -1004,6 +1004,10 @@ namespace BribeVik.Framework.Excel
                 if (index > 0 && char.IsDigit(proc) && char.IsLetter(cellFormula[index - 1]))
                 {
                     formula += (row + 1).ToString();
+                    while (index + 1 < cellFormula.Length && char.IsDigit(cellFormula[index + 1]))
+                    {
+                        index++;
+                    }
                     continue;
                 }
                 formula += proc;

@@ -489,7 +489,8 @@ namespace BribeVik.Framework.Excel
         /// </summary>
         public void SetCellErrorInfo(int cellIndex, string info, BaseSheetRowDataDto dto)
         {
-            var config = this.ConfigReader.GetFieldConfig(dto.SheetIndex, cellIndex);
+            var config = this.ConfigReader.GetFieldConfig(dto.SheetIndex, cellIndex)
+                ?? throw new EBizException($"列【{cellIndex}】不存在配置信息");
             var row = dto.RowIndex;
             AddFieldErrorInfo(config, row, info);
         }

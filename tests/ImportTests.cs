@@ -148,6 +148,7 @@ public class ImportTests
         Assert.Equal(new[] { (3, 0, "名称必填"), (3, 1, "数量须大于0"), (9, 1, "整表错误") },
             importer.ErrorData.Select(e => (e.RowIndex, e.ColumnIndex, e.ErrorInfo)));
         Assert.False(importer.Passed);
+        Assert.Equal("列【7】不存在配置信息", Assert.Throws<EBizException>(() => importer.SetCellErrorInfo(7, "x", importer.Data[0])).Message);
         await Assert.ThrowsAsync<ArgumentNullException>(() => importer.ImportGeneralCheckAsync("{}", ""));
     }
 
