@@ -51,5 +51,5 @@ static async Task ImportAsync(string filledPath)
     var marked = await exporter.UpdloadErrorInfoAsync(uploadInfo, importer.ErrorData);
     Console.WriteLine($"已标记错误: {marked}");
     var markedFile = JsonConvert.DeserializeObject<FileInfoDto>(marked).FileName;
-    Console.WriteLine($"位置: {Path.Combine(ImportConst.UpLoadPath.Replace('\\', Path.DirectorySeparatorChar), markedFile)}");
+    Console.WriteLine($"位置: {Path.Combine(ExcelFileStore.Folder, markedFile)}");
 }

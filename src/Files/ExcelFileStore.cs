@@ -9,7 +9,10 @@ public class ExcelFileStore
 {
     public static ExcelFileStore Current { get; } = new ExcelFileStore();
 
-    private static string Folder => ImportConst.UpLoadPath.Replace('\\', Path.DirectorySeparatorChar);
+    /// <summary>
+    /// 文件所在目录（上传目录换成本机路径分隔符）。
+    /// </summary>
+    public static string Folder => ImportConst.UpLoadPath.Replace('\\', Path.DirectorySeparatorChar);
 
     /// <summary>
     /// 读取 <see cref="SaveAsync"/> 保存的文件。
