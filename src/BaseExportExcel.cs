@@ -529,8 +529,8 @@ namespace BribeVik.Framework.Excel
             // The error column may be hidden in the template and is shown again here.
             sheet.SetColumnHidden(columnIndex, false);
             int lastRowNum = sheet.LastRowNum;
-            short lastColumnIndex = sheet.GetRow(rowIndex - 1).LastCellNum;
             if (rowIndex > lastRowNum) return;
+            short lastColumnIndex = sheet.GetRow(rowIndex - 1).LastCellNum;
             // Width is in 1/256 of a character, so this is 60 characters wide.
             sheet.SetColumnWidth(columnIndex, 256 * 60);
 
@@ -786,9 +786,10 @@ namespace BribeVik.Framework.Excel
             if (dataCell.CellType == CellType.Formula && !string.IsNullOrEmpty(dataCell.CellFormula))
             {
                 string cellFormula = dataCell.CellFormula;
-                // Each run of digits that directly follows a letter becomes this row's 1-based
-                // number. For example, "SUM(A1:B1)" on row index 4 becomes "SUM(A5:B5)". The
-                // template formula is kept and the data value is not written.
+                // Each run of digits that directly follows a letter, unless it ends a function or
+                // sheet name, becomes this row's 1-based number. For example, "SUM(A1:B1)" on row
+                // index 4 becomes "SUM(A5:B5)". The template formula is kept and the data value is
+                // not written.
                 dataCell.CellFormula = GetCellFormula(cellFormula, dataCell.RowIndex);
             }
             else
@@ -1003,11 +1004,15 @@ namespace BribeVik.Framework.Excel
                 char proc = cellFormula[index];
                 if (index > 0 && char.IsDigit(proc) && char.IsLetter(cellFormula[index - 1]))
                 {
-                    formula += (row + 1).ToString();
+                    int start = index;
                     while (index + 1 < cellFormula.Length && char.IsDigit(cellFormula[index + 1]))
                     {
                         index++;
                     }
+                    // Digits followed by "(" or "!" end a function or sheet name, such as LOG10( or
+                    // Sheet1!, and are kept.
+                    bool isName = index + 1 < cellFormula.Length && (cellFormula[index + 1] == '(' || cellFormula[index + 1] == '!');
+                    formula += isName ? cellFormula.Substring(start, index - start + 1) : (row + 1).ToString();
                     continue;
                 }
                 formula += proc;
@@ -1039,7 +1044,7 @@ namespace BribeVik.Framework.Excel
             }
 
             var tempalteDataDVHelper =
-            new XSSFDataValidationHelper((XSSFSheet)templateSheet); // 定义Sheet页的数据有效性验证助手
+            templateSheet.GetDataValidationHelper(); // 定义Sheet页的数据有效性验证助手（.xls 与 .xlsx 均可）
             // 设置模板中隐藏sheet页数据集的下拉框在模板中的应用区域及限制
 
             // 在指定的工作簿中创建一个新的名称
@@ -1053,22 +1058,23 @@ namespace BribeVik.Framework.Excel
             var RangeAddressList = new CellRangeAddressList(dataRow, 65535, dataCloumn, dataCloumn);
 
             // 根据公式约束创建数据有效性验证、加入校验规则
-            XSSFDataValidationConstraint pickListconstraint =
-                        (XSSFDataValidationConstraint)tempalteDataDVHelper.CreateFormulaListConstraint(nameRangeName);
+            IDataValidationConstraint pickListconstraint =
+                        tempalteDataDVHelper.CreateFormulaListConstraint(nameRangeName);
 
             if (allowMultiple)
             {
                 // Excel limits an explicit list to 255 characters in total. The hidden sheet and
                 // name are still created.
-                pickListconstraint = (XSSFDataValidationConstraint)tempalteDataDVHelper.CreateExplicitListConstraint(validationDataList);
+                pickListconstraint = tempalteDataDVHelper.CreateExplicitListConstraint(validationDataList);
             }
 
             // 通过助手对象来为Sheet页创建数据有效性验证，规则是之前设定的数据范围pickListconstraint，应用是指定得到限制应用范围
-            XSSFDataValidation tempalteDataDVHelper_Validation =
-                        (XSSFDataValidation)tempalteDataDVHelper.CreateValidation(pickListconstraint, RangeAddressList);
+            IDataValidation tempalteDataDVHelper_Validation =
+                        tempalteDataDVHelper.CreateValidation(pickListconstraint, RangeAddressList);
             // 给模板页创建错误信息
             tempalteDataDVHelper_Validation.CreateErrorBox("输入不合法", "请输入或选择下拉列表中的值。");
-            tempalteDataDVHelper_Validation.SuppressDropDownArrow = true;
+            // 显示下拉箭头：.xlsx 取 true，而 .xls 的 true 会隐藏箭头
+            tempalteDataDVHelper_Validation.SuppressDropDownArrow = workbook is XSSFWorkbook;
             tempalteDataDVHelper_Validation.ShowPromptBox = true;
             tempalteDataDVHelper_Validation.EmptyCellAllowed = true;
             // sheetIndex serves both as the config key and as the sheet position.

@@ -5,6 +5,7 @@ using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.Linq;
@@ -22,7 +23,7 @@ namespace BribeVik.Framework.Excel
         /// Static, so compiled constructors are shared by every importer instance for the life of
         /// the process.
         /// </summary>
-        private static readonly Dictionary<Type, Func<BaseSheetRowDataDto>> DtoFactoryCache = new Dictionary<Type, Func<BaseSheetRowDataDto>>();
+        private static readonly ConcurrentDictionary<Type, Func<BaseSheetRowDataDto>> DtoFactoryCache = new ConcurrentDictionary<Type, Func<BaseSheetRowDataDto>>();
         public ConfigReader ConfigReader { get; set; }
         public List<BaseSheetRowDataDto> Data { get; set; }
         public List<ExcelImportsError> ErrorData { get; set; }
@@ -229,7 +230,7 @@ namespace BribeVik.Framework.Excel
                 // Expression.New needs a public parameterless constructor. Compiling it once per
                 // type avoids reflection on every row.
                 factory = Expression.Lambda<Func<BaseSheetRowDataDto>>(Expression.New(type)).Compile();
-                DtoFactoryCache.Add(type, factory);
+                DtoFactoryCache.TryAdd(type, factory);
             }
             return factory;
         }
@@ -436,10 +437,11 @@ namespace BribeVik.Framework.Excel
                 {
                     // AllowThousands alone permits only digits and group separators. "1,200" gives
                     // 1200, while "-3" or "2.5" record a format error. Blank gives 0 with no
-                    // error. The text is parsed as a long and then given the property's own type.
+                    // error. The text is parsed as a long and then given the property's own type;
+                    // a value beyond that type's range records the same format error.
                     queryValue = Convert.ChangeType(string.IsNullOrWhiteSpace(queryValueStr) ? 0L : long.Parse(queryValueStr, System.Globalization.NumberStyles.AllowThousands), propertyInfo.PropertyType);
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     queryValue = Convert.ChangeType(0, propertyInfo.PropertyType);
                     var errorInfo = "【" + fieldConfig.ChnName + "】格式错误，正确格式样式:1";

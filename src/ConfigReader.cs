@@ -104,7 +104,8 @@ public class ConfigReader
     {
         foreach (var configIndex in configIndexs)
         {
-            var sheetIndex = GetIntConfig(configs, configIndex, ImportConst.SheetDataIndex);
+            // Only this sheet's entries are searched: the others' SheetIndex is still 0 here.
+            var sheetIndex = GetIntConfig(configs.FindAll(f => f.ConfigIndex == configIndex), configIndex, ImportConst.SheetDataIndex);
             foreach (var config in configs.FindAll(f => f.ConfigIndex == configIndex))
                 config.SheetIndex = sheetIndex;
         }

@@ -94,10 +94,9 @@ public static class TemplateStreamingFactory
                     if (sourceCell == null) continue;
                     ICell targetCell = targetRow.CreateCell(cellIndex);
                     CopyCellValue(sourceCell, targetCell);
-                    // Style 0 is the default that new cells already carry, so no clone is made for
-                    // it.
-                    if (sourceCell.CellStyle.Index > 0)
-                        targetCell.CellStyle = styleCloner.GetOrClone(sourceCell.CellStyle);
+                    // Style 0 is cloned too: the skeleton's own style 0 is the library default,
+                    // not the template's.
+                    targetCell.CellStyle = styleCloner.GetOrClone(sourceCell.CellStyle);
                 }
             }
         }
@@ -287,7 +286,8 @@ public static class TemplateStreamingFactory
                 }
             }
         }
-        catch { }
+        // The style-clone diagnostic is not swallowed, so Build fails with it.
+        catch (System.Exception ex) when (ex is not System.InvalidOperationException) { }
     }
 
     private static void CopyFreezePane(ISheet source, ISheet target)
@@ -389,7 +389,7 @@ public static class TemplateStreamingFactory
                 target.SetCellValue(source.BooleanCellValue);
                 break;
             case CellType.Error:
-                target.SetCellValue(source.StringCellValue);
+                target.SetCellErrorValue(source.ErrorCellValue);
                 break;
             case CellType.String:
                 if (source.RichStringCellValue is XSSFRichTextString rich)

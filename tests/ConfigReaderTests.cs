@@ -28,6 +28,22 @@ public class ConfigReaderTests
         Assert.Equal(-1, reader.GetMaxColumnIndex(1));
     }
 
+    [Fact]
+    public void Read_sets_each_config_sheets_own_data_index_when_one_is_sheet_0()
+    {
+        var wb = new NPOI.XSSF.UserModel.XSSFWorkbook();
+        foreach (var dataIndex in new[] { "2", "3" })
+        {
+            var sheet = wb.CreateSheet("配置" + dataIndex);
+            Tpl.Add(sheet, "中文名", "英文名", "值");
+            Tpl.Add(sheet, "数据表", "SheetDataIndex", dataIndex);
+        }
+
+        var configs = new ConfigReader().Read(wb, new() { 0, 1 });
+
+        Assert.Equal(new[] { 2, 2, 3, 3 }, configs.Select(c => c.SheetIndex));
+    }
+
     [Theory]
     [InlineData("SheetDataIndex", "x", "配置【SheetDataIndex】不为整数")]
     [InlineData("SheetDataIndex", null, "不存在配置【SheetDataIndex】")]

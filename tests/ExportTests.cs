@@ -34,8 +34,8 @@ public class ExportTests
     public async Task Export_xls_repoints_template_formula_to_its_row()
     {
         var template = Tpl.Build(typeof(Row), true, "Name", "Qty", "Price", "Date");
-        template.GetSheetAt(0).CreateRow(3).CreateCell(2).SetCellFormula("B1*2+C10");
-        var exporter = new Exporter { Template = Tpl.Save(template), Rows = TwoRows() };
+        template.GetSheetAt(0).CreateRow(3).CreateCell(2).SetCellFormula("LOG10(B1)*2+C10");
+        var exporter = new Exporter { Template = Tpl.Save(template), Rows = TwoRows(), Configure = e => e.AddValidationData(0, "Qty", new[] { "1", "2" }) };
 
         var result = await exporter.ExportAsync("{}");
 
@@ -44,7 +44,10 @@ public class ExportTests
         Assert.Equal("Price", sheet.GetRow(1).GetCell(2).StringCellValue);
         Assert.Equal(2.5, sheet.GetRow(2).GetCell(2).NumericCellValue);
         Assert.Equal("梨", sheet.GetRow(3).GetCell(0).StringCellValue);
-        Assert.Equal("B4*2+C4", sheet.GetRow(3).GetCell(2).CellFormula);
+        Assert.Equal("LOG10(B4)*2+C4", sheet.GetRow(3).GetCell(2).CellFormula);
+        var dropdown = Assert.Single(sheet.GetDataValidations());
+        Assert.Equal("Qty0Range", dropdown.ValidationConstraint.Formula1);
+        Assert.False(dropdown.SuppressDropDownArrow);
     }
 
     [Fact]

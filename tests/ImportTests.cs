@@ -77,6 +77,7 @@ public class ImportTests
     [InlineData("Count", "1,200", "1200", null)]
     [InlineData("Count", "", "0", null)]
     [InlineData("Count", "2.5", "0", "格式错误")]
+    [InlineData("Count", "3000000000", "0", "格式错误")]
     [InlineData("Big", "3000000000", "3000000000", null)]
     [InlineData("Big", "", "0", null)]
     [InlineData("Big", "x", "0", "格式错误")]

@@ -13,6 +13,7 @@ public class TemplateStreamingFactoryTests
         var sheet = source.CreateSheet("数据");
         sheet.CreateRow(0).CreateCell(0).SetCellValue("标题");
         sheet.AddMergedRegion(new CellRangeAddress(0, 0, 0, 2));
+        sheet.GetRow(0).CreateCell(3).SetCellErrorValue(FormulaError.DIV0.Code);
         var header = sheet.CreateRow(1).CreateCell(1);
         header.SetCellValue("列名");
         var bold = source.CreateCellStyle();
@@ -33,6 +34,7 @@ public class TemplateStreamingFactoryTests
         var result = Tpl.Open(Tpl.Bytes(streaming));
         var data = result.GetSheetAt(0);
         Assert.Equal(("标题", "列名", "数据"), (data.GetRow(0).GetCell(0).StringCellValue, data.GetRow(1).GetCell(1).StringCellValue, data.GetRow(2).GetCell(0).StringCellValue));
+        Assert.Equal(FormulaError.DIV0.Code, data.GetRow(0).GetCell(3).ErrorCellValue);
         Assert.Equal(BorderStyle.Thick, data.GetRow(1).GetCell(1).CellStyle.BorderBottom);
         Assert.Equal("A1:C1", data.GetMergedRegion(0).FormatAsString());
         Assert.Equal(20 * 256, data.GetColumnWidth(1));
