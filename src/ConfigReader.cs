@@ -105,8 +105,9 @@ public class ConfigReader
         foreach (var configIndex in configIndexs)
         {
             // Only this sheet's entries are searched: the others' SheetIndex is still 0 here.
-            var sheetIndex = GetIntConfig(configs.FindAll(f => f.ConfigIndex == configIndex), configIndex, ImportConst.SheetDataIndex);
-            foreach (var config in configs.FindAll(f => f.ConfigIndex == configIndex))
+            var sheetConfigs = configs.FindAll(f => f.ConfigIndex == configIndex);
+            var sheetIndex = GetIntConfig(sheetConfigs, configIndex, ImportConst.SheetDataIndex);
+            foreach (var config in sheetConfigs)
                 config.SheetIndex = sheetIndex;
         }
     }
