@@ -138,10 +138,9 @@ public class ConfigReader
     public int GetIntConfig(int index, string configEngName)
     {
         int result = 0;
-        SheetConfigDto configSheet = null;
-        if (_dictionaryConfigs.TryGetValue($"{index}_{configEngName}", out configSheet))
+        if (_dictionaryConfigs.TryGetValue($"{index}_{configEngName}", out var config))
         {
-            if (!int.TryParse(configSheet.Value, out result))
+            if (!int.TryParse(config.Value, out result))
                 throw new EBizException(string.Format(" 配置【{0}】不为整数", configEngName));
         }
         return result;
@@ -169,10 +168,9 @@ public class ConfigReader
     {
 
         string? result = null;
-        SheetConfigDto? configSheet = null;
-        if (_dictionaryConfigs.TryGetValue($"{index}_{configEngName}", out configSheet))
+        if (_dictionaryConfigs.TryGetValue($"{index}_{configEngName}", out var config))
         {
-            result = configSheet.Value;
+            result = config.Value;
         }
         else
             throw new EBizException(string.Format("工作表:【{0}】配置错误，应该是【中文名，英文名,值】三列", configEngName));
@@ -184,12 +182,11 @@ public class ConfigReader
     /// </summary>
     public SheetConfigDto GetFieldConfig(int index, string name)
     {
-        SheetConfigDto? configSheet = null;
-        if (!_dictionaryConfigs.TryGetValue($"{index}_{name}", out configSheet))
+        if (!_dictionaryConfigs.TryGetValue($"{index}_{name}", out var config))
         {
             throw new EBizException("属性【" + name + "】不存在配置信息");
         }
-        return configSheet;
+        return config;
     }
 
     public SheetConfigDto GetFieldConfig(int index, int column)
@@ -202,15 +199,14 @@ public class ConfigReader
             return cachedConfig;
         }
 
-        SheetConfigDto? configSheet = null;
-        if (!_dictionary4Property.TryGetValue($"{index}_{column}", out configSheet))
+        if (!_dictionary4Property.TryGetValue($"{index}_{column}", out var config))
         {
             // An unconfigured column gives null, so callers skip it.
             return null;
         }
 
-        _columnConfigCache.Add(cacheKey, configSheet);
-        return configSheet;
+        _columnConfigCache.Add(cacheKey, config);
+        return config;
     }
 
     public int GetMaxColumnIndex(int index)
