@@ -164,9 +164,8 @@ namespace BribeVik.Framework.Excel
                 throw new EBizException("未获取到数据工作簿");
             }
             var dataRowIndex = this.ConfigReader.GetIntConfig(configIndex, ImportConst.FirstDataRowIndex);
-            Type type = null;
             var dtoClassName = this.ConfigReader.GetStringConfig(configIndex, ImportConst.DtoClassName);
-            type = Type.GetType(dtoClassName);
+            var type = Type.GetType(dtoClassName);
             // Type.GetType resolves only assembly-qualified names, or types in the calling
             // assembly or core library. The type must be a concrete subclass of
             // BaseSheetRowDataDto.
@@ -186,12 +185,12 @@ namespace BribeVik.Framework.Excel
                 _propertyInfoByName.Add(configIndex, propertyInfos.ToDictionary(f => f.Name, f => f));
             }
             var propertyInfoByName = _propertyInfoByName[configIndex];
-            var sheetInex = this.Workbook.GetSheetIndex(dataSheet);
+            var dataSheetIndex = this.Workbook.GetSheetIndex(dataSheet);
             // The row just above the first data row (the title row) fixes the column span.
             // LastCellNum is one past the last cell, so the loop below uses an exclusive bound.
             var minDataColumn = dataSheet.GetRow(dataRowIndex - 1).FirstCellNum;
             int maxDataColumn = dataSheet.GetRow(dataRowIndex - 1).LastCellNum;
-            var maxColumnIndex = ConfigReader.GetMaxColumnIndex(sheetInex);
+            var maxColumnIndex = ConfigReader.GetMaxColumnIndex(dataSheetIndex);
             // Clamp the read span to the last configured column. For example, if the title row's
             // LastCellNum is 10 and the configured max column is 5, only columns 0 to 5 are read
             // (maxDataColumn 6).
@@ -203,7 +202,7 @@ namespace BribeVik.Framework.Excel
             // yields a DTO, including rows that are empty.
             for (var i = dataRowIndex; i < dataSheet.LastRowNum + 1; i++)
             {
-                ReadRowData(configIndex,type, i, dataSheet, propertyInfoByName, sheetInex, minDataColumn, maxDataColumn);
+                ReadRowData(configIndex,type, i, dataSheet, propertyInfoByName, dataSheetIndex, minDataColumn, maxDataColumn);
             }
             await AfterReadSheetDataAsync(configIndex, sheetIndex);
         }
@@ -405,8 +404,7 @@ namespace BribeVik.Framework.Excel
                 // parsed and range-checked.
                 if (!string.IsNullOrWhiteSpace(queryValueStr))
                 {
-                    var dt = DateTime.MinValue;
-                    if (DateTime.TryParse(queryValueStr, out dt))
+                    if (DateTime.TryParse(queryValueStr, out var dt))
                     {
                         if (System.Data.SqlTypes.SqlDateTime.MinValue.Value <= dt && dt <= System.Data.SqlTypes.SqlDateTime.MaxValue.Value)
                         {
@@ -493,8 +491,7 @@ namespace BribeVik.Framework.Excel
         {
             var config = this.ConfigReader.GetFieldConfig(dto.SheetIndex, cellIndex)
                 ?? throw new EBizException($"列【{cellIndex}】不存在配置信息");
-            var row = dto.RowIndex;
-            AddFieldErrorInfo(config, row, info);
+            AddFieldErrorInfo(config, dto.RowIndex, info);
         }
 
         /// <summary>
@@ -520,17 +517,14 @@ namespace BribeVik.Framework.Excel
                 this.ErrorData = new List<ExcelImportsError>();
             }
             var columnIndex = this.ConfigReader.GetIntConfig(config.ConfigIndex, config.EngName);
-            var configIndex = config.ConfigIndex;
-            var sheetIndex = config.SheetIndex;
-            var errorDataDto = new ExcelImportsError
+            this.ErrorData.Add(new ExcelImportsError
             {
                 RowIndex = rowIndex,
                 ErrorInfo = errorInfo,
-                ConfigIndex = configIndex,
-                SheetIndex = sheetIndex,
+                ConfigIndex = config.ConfigIndex,
+                SheetIndex = config.SheetIndex,
                 ColumnIndex = columnIndex
-            };
-            this.ErrorData.Add(errorDataDto);
+            });
         }
         /// <summary>
         /// Null or a missing file disables the template comparison.
