@@ -1025,7 +1025,7 @@ namespace BribeVik.Framework.Excel
                                          bool allowMultiple = false)
         {
             var dataRow = this.ConfigReader.GetIntConfig(sheetIndex, ImportConst.FirstDataRowIndex);
-            var dataCloumn = this.ConfigReader.GetIntConfig(sheetIndex, propertyString);
+            var dataColumn = this.ConfigReader.GetIntConfig(sheetIndex, propertyString);
 
             // 下拉数据放到骨架工作簿的隐藏 sheet 中
             var workbook = TemplateManipulationWorkbook;
@@ -1043,7 +1043,7 @@ namespace BribeVik.Framework.Excel
                 row.CreateCell(0).SetCellValue(data);
             }
 
-            var tempalteDataDVHelper =
+            var validationHelper =
             templateSheet.GetDataValidationHelper(); // 定义Sheet页的数据有效性验证助手（.xls 与 .xlsx 均可）
             // 设置模板中隐藏sheet页数据集的下拉框在模板中的应用区域及限制
 
@@ -1051,45 +1051,45 @@ namespace BribeVik.Framework.Excel
             var nameRangeName = $"{propertyString}{sheetIndex}Range";
             IName pickListName = workbook.CreateName();
             // For example, "Status", sheet 0 and 3 values give "Status0!$A$1:$A$3".
-            pickListName.RefersToFormula = $"{propertyString}{sheetIndex}!$A$1:$A${validationDataList.Length.ToString()}";
+            pickListName.RefersToFormula = $"{propertyString}{sheetIndex}!$A$1:$A${validationDataList.Length}";
             pickListName.NameName = nameRangeName;
 
             // 限制应用范围的起止坐标
-            var RangeAddressList = new CellRangeAddressList(dataRow, 65535, dataCloumn, dataCloumn);
+            var rangeAddressList = new CellRangeAddressList(dataRow, 65535, dataColumn, dataColumn);
 
             // 根据公式约束创建数据有效性验证、加入校验规则
-            IDataValidationConstraint pickListconstraint =
-                        tempalteDataDVHelper.CreateFormulaListConstraint(nameRangeName);
+            IDataValidationConstraint pickListConstraint =
+                        validationHelper.CreateFormulaListConstraint(nameRangeName);
 
             if (allowMultiple)
             {
                 // Excel limits an explicit list to 255 characters in total. The hidden sheet and
                 // name are still created.
-                pickListconstraint = tempalteDataDVHelper.CreateExplicitListConstraint(validationDataList);
+                pickListConstraint = validationHelper.CreateExplicitListConstraint(validationDataList);
             }
 
-            // 通过助手对象来为Sheet页创建数据有效性验证，规则是之前设定的数据范围pickListconstraint，应用是指定得到限制应用范围
-            IDataValidation tempalteDataDVHelper_Validation =
-                        tempalteDataDVHelper.CreateValidation(pickListconstraint, RangeAddressList);
+            // 通过助手对象来为Sheet页创建数据有效性验证，规则是之前设定的数据范围pickListConstraint，应用是指定得到限制应用范围
+            IDataValidation validation =
+                        validationHelper.CreateValidation(pickListConstraint, rangeAddressList);
             // 给模板页创建错误信息
-            tempalteDataDVHelper_Validation.CreateErrorBox("输入不合法", "请输入或选择下拉列表中的值。");
+            validation.CreateErrorBox("输入不合法", "请输入或选择下拉列表中的值。");
             // 显示下拉箭头：.xlsx 取 true，而 .xls 的 true 会隐藏箭头
-            tempalteDataDVHelper_Validation.SuppressDropDownArrow = workbook is XSSFWorkbook;
-            tempalteDataDVHelper_Validation.ShowPromptBox = true;
-            tempalteDataDVHelper_Validation.EmptyCellAllowed = true;
+            validation.SuppressDropDownArrow = workbook is XSSFWorkbook;
+            validation.ShowPromptBox = true;
+            validation.EmptyCellAllowed = true;
             // sheetIndex serves both as the config key and as the sheet position.
-            workbook.GetSheetAt(sheetIndex).AddValidationData(tempalteDataDVHelper_Validation);
+            workbook.GetSheetAt(sheetIndex).AddValidationData(validation);
         }
 
         protected void SetHeaderColumnName(int sheetIndex, string propertyString, string columnName, bool isValid, bool isHidden)
         {
-            var dataRowColumns = this.ConfigReader.GetIntConfig(sheetIndex, ImportConst.FirstDataRowIndex);
+            var firstDataRowIndex = this.ConfigReader.GetIntConfig(sheetIndex, ImportConst.FirstDataRowIndex);
             // The header row sits directly above the first data row.
-            var rowIndex = dataRowColumns - 1;
-            var dataCloumn = this.ConfigReader.GetIntConfig(sheetIndex, propertyString);
+            var rowIndex = firstDataRowIndex - 1;
+            var dataColumn = this.ConfigReader.GetIntConfig(sheetIndex, propertyString);
             var workbook = TemplateManipulationWorkbook;
             var dataSheet = workbook.GetSheetAt(sheetIndex);
-            var cell = dataSheet.GetRow(rowIndex).GetCell(dataCloumn);
+            var cell = dataSheet.GetRow(rowIndex).GetCell(dataColumn);
             // Each required column gets its own new style. An existing "*" skips the restyle.
             if (isValid && !columnName.Contains("*"))
             {
@@ -1112,18 +1112,18 @@ namespace BribeVik.Framework.Excel
             cell.SetCellValue(columnName);
             if (isHidden)
             {
-                dataSheet.SetColumnHidden(dataCloumn, true);
+                dataSheet.SetColumnHidden(dataColumn, true);
             }
         }
 
         protected void HiddenHeaderColumn(int sheetIndex, string propertyString, bool isHidden)
         {
-            var dataRowColumns = this.ConfigReader.GetIntConfig(sheetIndex, ImportConst.FirstDataRowIndex);
-            var rowIndex = dataRowColumns - 1;
-            var dataCloumn = this.ConfigReader.GetIntConfig(sheetIndex, propertyString);
+            var firstDataRowIndex = this.ConfigReader.GetIntConfig(sheetIndex, ImportConst.FirstDataRowIndex);
+            var rowIndex = firstDataRowIndex - 1;
+            var dataColumn = this.ConfigReader.GetIntConfig(sheetIndex, propertyString);
             var dataSheet = TemplateManipulationWorkbook.GetSheetAt(sheetIndex);
-            dataSheet.GetRow(rowIndex).GetCell(dataCloumn);
-            dataSheet.SetColumnHidden(dataCloumn, isHidden);
+            dataSheet.GetRow(rowIndex).GetCell(dataColumn);
+            dataSheet.SetColumnHidden(dataColumn, isHidden);
         }
 
         /// <summary>
