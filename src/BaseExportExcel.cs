@@ -521,18 +521,17 @@ namespace BribeVik.Framework.Excel
         private void WriteSheetError(List<ExcelImportsError> resultDetails, int sheetIndex, IWorkbook errorWorkbook)
         {
             //配置首数据行为 Excel 绝对行号
-            int rowIndex = this.ConfigReader.GetIntConfig(sheetIndex, ImportConst.FirstDataRowIndex);
-            int columnIndex = this.ConfigReader.GetIntConfig(sheetIndex, ImportConst.ErrorCoumnIndex);
+            int firstDataRowIndex = this.ConfigReader.GetIntConfig(sheetIndex, ImportConst.FirstDataRowIndex);
+            int errorColumnIndex = this.ConfigReader.GetIntConfig(sheetIndex, ImportConst.ErrorCoumnIndex);
 
-            errorWorkbook.GetSheetAt(sheetIndex);
             var sheet = errorWorkbook.GetSheetAt(sheetIndex);
             // The error column may be hidden in the template and is shown again here.
-            sheet.SetColumnHidden(columnIndex, false);
+            sheet.SetColumnHidden(errorColumnIndex, false);
             int lastRowNum = sheet.LastRowNum;
-            if (rowIndex > lastRowNum) return;
-            short lastColumnIndex = sheet.GetRow(rowIndex - 1).LastCellNum;
+            if (firstDataRowIndex > lastRowNum) return;
+            short lastColumnIndex = sheet.GetRow(firstDataRowIndex - 1).LastCellNum;
             // Width is in 1/256 of a character, so this is 60 characters wide.
-            sheet.SetColumnWidth(columnIndex, 256 * 60);
+            sheet.SetColumnWidth(errorColumnIndex, 256 * 60);
 
             //设置错误信息样式
             ICellStyle errorInfoStyle = errorWorkbook.CreateCellStyle();
@@ -554,20 +553,20 @@ namespace BribeVik.Framework.Excel
             // LastCellNum as one past the last cell, so the column right after the header is
             // covered too. The outer loop is per column, so AfterWriteColumnError sees each column
             // after all its rows.
-            for (int columnIndex_Index = 0; columnIndex_Index <= lastColumnIndex; columnIndex_Index++)
+            for (int columnIndex = 0; columnIndex <= lastColumnIndex; columnIndex++)
             {
                 // Row indexes here are compared directly with ExcelImportsError.RowIndex, and both
                 // are 0-based sheet rows.
-                for (int rowIndex_Index = rowIndex; rowIndex_Index <= lastRowNum; rowIndex_Index++)
+                for (int rowIndex = firstDataRowIndex; rowIndex <= lastRowNum; rowIndex++)
                 {
-                    var row = sheet.GetRow(rowIndex_Index);
+                    var row = sheet.GetRow(rowIndex);
                     // Absent rows are skipped and never created, so errors on them are not shown.
                     if (row == null) continue;
-                    if (columnIndex_Index == columnIndex)
+                    if (columnIndex == errorColumnIndex)
                     {
                         //处理错误信息   合并后 
-                        var infoList = resultDetails.FindAll(f => f.RowIndex == rowIndex_Index && f.SheetIndex == sheetIndex);
-                        var errorCell = row.GetCell(columnIndex) ?? row.CreateCell(columnIndex);
+                        var infoList = resultDetails.FindAll(f => f.RowIndex == rowIndex && f.SheetIndex == sheetIndex);
+                        var errorCell = row.GetCell(errorColumnIndex) ?? row.CreateCell(errorColumnIndex);
 
                         // Errors are joined with ImportConst.Semicolon plus a line break. The cell
                         // is always rewritten, so a row without errors gets empty text.
@@ -598,15 +597,15 @@ namespace BribeVik.Framework.Excel
                     }
                     else
                     {
-                        var cell = row.GetCell(columnIndex_Index) ?? row.CreateCell(columnIndex_Index);
+                        var cell = row.GetCell(columnIndex) ?? row.CreateCell(columnIndex);
 
                         // A cell is highlighted only on an exact match of sheet, row and column.
-                        bool existCellError = resultDetails.Any(f => f.SheetIndex == sheetIndex && f.RowIndex == rowIndex_Index && f.ColumnIndex == columnIndex_Index);
+                        bool existCellError = resultDetails.Any(f => f.SheetIndex == sheetIndex && f.RowIndex == rowIndex && f.ColumnIndex == columnIndex);
                         //设置存在错误单元格为特定样式
                         if (existCellError)
                         {
                             cell.CellStyle = GetCachedStyle(errorStyleCache, cell.CellStyle, errorWorkbook, isError: true);
-                            AfterWriteCellError(resultDetails, sheetIndex, columnIndex_Index, rowIndex_Index, errorWorkbook);
+                            AfterWriteCellError(resultDetails, sheetIndex, columnIndex, rowIndex, errorWorkbook);
                         }
                         //设置为正常单元格
                         else
@@ -616,7 +615,7 @@ namespace BribeVik.Framework.Excel
                     }
                 }
 
-                AfterWriteColumnError(resultDetails, sheetIndex, columnIndex_Index, errorWorkbook);
+                AfterWriteColumnError(resultDetails, sheetIndex, columnIndex, errorWorkbook);
             }
             AfterWriteSheetError(resultDetails, sheetIndex, errorWorkbook);
         }
