@@ -687,8 +687,7 @@ namespace BribeVik.Framework.Excel
             List<PropertyInfo> typeProperties = type.GetProperties().ToList();
             // Properties declared on BaseSheetRowDataDto are excluded, while those from
             // intermediate classes are kept.
-            var propertyInfos = typeProperties.FindAll(f => f.DeclaringType != null && f.DeclaringType != typeof(BaseSheetRowDataDto));
-            return propertyInfos;
+            return typeProperties.FindAll(f => f.DeclaringType != null && f.DeclaringType != typeof(BaseSheetRowDataDto));
         }
 
         /// <summary>根据配置格式的数据写入模板</summary>
@@ -823,14 +822,12 @@ namespace BribeVik.Framework.Excel
                     break;
 
                 case "System.DateTime":
-                    var date = new DateTime();
-                    DateTime.TryParse(cellValue, out date);
+                    DateTime.TryParse(cellValue, out var date);
                     cell.SetCellValue(date);
                     break;
 
                 case "System.Boolean":
-                    bool boolValue = false;
-                    bool.TryParse(cellValue, out boolValue);
+                    bool.TryParse(cellValue, out var boolValue);
                     cell.SetCellValue(boolValue);
                     break;
 
@@ -838,15 +835,13 @@ namespace BribeVik.Framework.Excel
                 case "System.Int32":
                 case "System.Int64":
                 case "System.Byte":
-                    long intValue = 0;
-                    long.TryParse(cellValue, out intValue);
+                    long.TryParse(cellValue, out var intValue);
                     cell.SetCellValue(intValue);
                     break;
 
                 case "System.Double":
                 case "System.Decimal":
-                    double doubleValue = 0.0;
-                    double.TryParse(cellValue, out doubleValue);
+                    double.TryParse(cellValue, out var doubleValue);
                     cell.SetCellValue(doubleValue);
                     break;
 
@@ -1000,8 +995,8 @@ namespace BribeVik.Framework.Excel
             string formula = string.Empty;
             for (int index = 0; index < cellFormula.Length; index++)
             {
-                char proc = cellFormula[index];
-                if (index > 0 && char.IsDigit(proc) && char.IsLetter(cellFormula[index - 1]))
+                char ch = cellFormula[index];
+                if (index > 0 && char.IsDigit(ch) && char.IsLetter(cellFormula[index - 1]))
                 {
                     int start = index;
                     while (index + 1 < cellFormula.Length && char.IsDigit(cellFormula[index + 1]))
@@ -1014,7 +1009,7 @@ namespace BribeVik.Framework.Excel
                     formula += isName ? cellFormula.Substring(start, index - start + 1) : (row + 1).ToString();
                     continue;
                 }
-                formula += proc;
+                formula += ch;
             }
 
             return formula;
