@@ -473,7 +473,7 @@ namespace BribeVik.Framework.Excel
                 if (ct.sizeOfCharsetArray() <= 0) continue;
                 var cs = ct.GetCharsetArray(0);
                 if (cs.val == 0)
-                    cs.val = 134;
+                    cs.val = FontCharset.GB2312.Value;
             }
         }
 

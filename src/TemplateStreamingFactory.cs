@@ -16,7 +16,7 @@ public static class TemplateStreamingFactory
     private static readonly XmlSerializer FontSerializer = new XmlSerializer(typeof(CT_Font));
     private static readonly XmlSerializer RstSerializer = new XmlSerializer(typeof(CT_Rst));
 
-    public const int DefaultRowAccessWindowSize = 100;
+    public const int DefaultRowAccessWindowSize = SXSSFWorkbook.DEFAULT_WINDOW_SIZE;
     /// <summary>
     /// Builds a formatted skeleton workbook from the template and wraps it in a streaming writer.
     /// The skeleton is also returned through the out parameter. dataSheetTrimFromRow maps a
@@ -258,8 +258,8 @@ public static class TemplateStreamingFactory
                         {
                             // The stored width is in characters, and SetColumnWidth takes 1/256 of
                             // a character. A width of 8 gives 2048, which is skipped.
-                            int ppc = (int)System.Math.Round((double)col.width * 256.0);
-                            if (ppc != 2048) skeletonSheet.SetColumnWidth(c, ppc);
+                            int width = (int)System.Math.Round((double)col.width * 256.0);
+                            if (width != 2048) skeletonSheet.SetColumnWidth(c, width);
                         }
                         if (col.hidden) skeletonSheet.SetColumnHidden(c, true);
                         if (col.style > 0)
