@@ -10,7 +10,7 @@ public class ExcelImportsError
     /// </summary>
     public virtual int ConfigIndex { get; set; }
     /// <summary>
-    /// 代理表 
+    /// 数据表 
     /// </summary>
     public virtual int SheetIndex { get; set; }
     /// <summary>
